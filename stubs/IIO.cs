@@ -7,6 +7,7 @@ using DortaTor.Desktop.Kitana.Core;
 using DortaTor.Desktop.Kitana.Extensions;
 using DortaTor.Desktop.Kitana.Plugin.Common.Analysis;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Utility.Linux;
+using DortaTor.Desktop.Toolbox.Extensions;
 
 namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO
 {
@@ -53,11 +54,12 @@ namespace DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common
         public override Task CaptureDataAsync(IEnumerable<Channel> channels)
         {
             var device = (Parent as IDeviceInfoIIO ?? Parent?.GetParentOfType<IDeviceInfoIIO>())?.Device;
-            var rate = device?.Attributes.FirstOrDefault(a => a.UniqueId == "sampling_frequency")?.Value;
+            var rateText = device?.Attributes.FirstOrDefault(a => a.UniqueId.EqualsOrdinal("sampling_frequency", true))?.Value;
+            double rate = rateText == null ? 0 : double.Parse(rateText, CultureInfo.InvariantCulture);
             foreach (var channel in channels)
             {
                 channel.RawData = device != null && device.Samples.TryGetValue(channel.Name, out var samples) ? samples.Take(SampleCountPerChannel).ToArray() : [];
-                channel.SampleFrequencyHz = rate == null ? 0 : double.Parse(rate, CultureInfo.InvariantCulture);
+                channel.SampleFrequencyHz = rate;
             }
             return Task.CompletedTask;
         }
