@@ -5,7 +5,9 @@ using DortaTor.Desktop.Kitana.Plugin.Common.MemoryMap;
 using DortaTor.Desktop.Kitana.Plugin.Interfaces.Attributes;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common;
 using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.Common.AttributeWizardsNode;
-using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;using DortaTor.EvalStudioDiagramViewer.Plugin;using System.Linq;
+using DortaTor.Desktop.Kitana.Plugins.Hardware.IIO.PluginSupport;
+using DortaTor.EvalStudioDiagramViewer.Plugin;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace DortaTor.Desktop.Kitana.Plugins.Board.AD4170
