@@ -25,9 +25,9 @@ public class VoltageAnalyzer : WaveformAnalyzer
     public override void ProcessData(Channel channel)
     {    
         var results = channel.AnalyzedData[Title];
-        var eventData = channel.RawData;
+        var rawData = channel.RawData;
 
-        var seriesData = new YSeriesData(eventData)
+        var seriesData = new YSeriesData(rawData)
         {
             SourceChannel = channel,
         };
@@ -40,13 +40,13 @@ public class VoltageAnalyzer : WaveformAnalyzer
 
         // Scaling after the search keeps the order because SCALE is positive. With no samples, max
         // and min stay at double.MinValue and double.MaxValue and the average is NaN.
-        double max = CalculateMax(eventData) * SCALE;
-        double min = CalculateMin(eventData) * SCALE;
-        double average = CalculateAverage(eventData) * SCALE;
+        double max = CalculateMax(rawData) * SCALE;
+        double min = CalculateMin(rawData) * SCALE;
+        double average = CalculateAverage(rawData) * SCALE;
         // Computed from the scaled extremes, so it carries the same volt scaling.
         double range = max - min;
-        double rms = CalculateRMS(eventData, SCALE);
-        double transitionNoise = CalculateTransitionNoise(eventData, SCALE);
+        double rms = CalculateRMS(rawData, SCALE);
+        double transitionNoise = CalculateTransitionNoise(rawData, SCALE);
 
         results.SetResultParameter("Maximum (V)", max);
         results.SetResultParameter("Minimum (V)", min);
@@ -56,9 +56,9 @@ public class VoltageAnalyzer : WaveformAnalyzer
         results.SetResultParameter("Transition Noise (V)", transitionNoise);
 
         results.SeriesData = seriesData;
-        results.SetResultParameter("Samples", eventData.Length);
+        results.SetResultParameter("Samples", rawData.Length);
 
-        results.SetWaveformAggregates(eventData);
+        results.SetWaveformAggregates(rawData);
     }
     private double CalculateMax(ReadOnlySpan<double> data)
     {
